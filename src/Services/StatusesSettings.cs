@@ -5,6 +5,7 @@ using LormeDor.Front.Plugins.SousChef.Transport;
 using Resto.Front.Api;
 using LormeDor.Front.Plugins.SousChef.iiko;
 using System.Threading;
+using Newtonsoft.Json;
 
 namespace LormeDor.Front.Plugins.SousChef.Services
 {
@@ -81,5 +82,23 @@ namespace LormeDor.Front.Plugins.SousChef.Services
             // True means no statuses are configured, including when the loaded list is null.
             return _statuses == null || _statuses.Count == 0;
         }
+    }
+
+    /// <summary>
+    /// Статус блюда из внешних настроек: порядок, категории (кухни), которым он назначен, и подстатусы
+    /// </summary>
+    public class StatusRecord
+    {
+        [JsonProperty("Id")]
+        public Guid Id { get; set; }
+
+        [JsonProperty("Order")]
+        public int Order { get; set; }
+
+        [JsonProperty("Categories")]
+        public List<Guid> Categories { get; set; }
+
+        [JsonProperty("SubStatuses")]
+        public List<StatusRecord> SubStatuses { get; set; }
     }
 }

@@ -149,7 +149,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
                 product.Name = position.Product.Name;
                 product.Amount = position.Amount;
                 product.CookingTime = position.CookingTime.ToString();
-                product.Statuses = CookingPlaceStates.GetStatesByCategory(position.Kitchen?.Id);
+                product.Statuses = StatusesSettings.GetStatesByCategory(position.Kitchen?.Id);
                 product.IsDeleted = position.Deleted;
                 if (!product.Statuses.Any())
                 {

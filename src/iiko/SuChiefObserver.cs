@@ -6,7 +6,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Screens;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
