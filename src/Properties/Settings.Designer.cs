@@ -75,5 +75,20 @@ namespace LormeDor.Front.Plugins.SousChef.Properties {
                 this["checkModifireseparator"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://plugin-storage.example/api/data/")]
+        public string storageUrl
+        {
+            get
+            {
+                return ((string)(this["storageUrl"]));
+            }
+            set
+            {
+                this["storageUrl"] = value;
+            }
+        }
     }
 }

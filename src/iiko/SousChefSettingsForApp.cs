@@ -17,7 +17,7 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
         /// </summary>
         public static T LoadExternalSettings<T>(string settingName)
         {
-            var uri = $"https://plugin-storage.example/api/data/?org={GeneralSettings.CompanyId}&data_type={settingName}";
+            var uri = $"{Properties.Settings.Default.storageUrl}?org={GeneralSettings.CompanyId}&data_type={settingName}";
             string method = "GET";
 
             try
