@@ -17,14 +17,14 @@ namespace LormeDor.Front.Plugins.SousChef.Services
 
         /// <summary>
         /// Loading runs on first use of the class, so a load failure surfaces as a type
-        /// initialization error at that point.
+        /// initialization error at that point. Settings that can't be had leave the list empty.
         /// </summary>
         static StatusesSettings()
         {
-			_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName);
+			_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName) ?? new List<StatusRecord>();
 			_syncTimer = new Timer(state =>
 			{
-				_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName);
+				_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName) ?? new List<StatusRecord>();
 			});
 			// Reloads every hour (3,600,000 ms), first after one hour.
 			_syncTimer.Change(3600000, 3600000);

@@ -27,8 +27,7 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
 
         /// <summary>
         /// Orders whose split hit EntityAlreadyInUseException, keyed by order id; retried on the
-        /// next screen change. Adding an id that is already present throws, since Dictionary.Add
-        /// rejects duplicate keys.
+        /// next screen change. A later failure for the same order replaces the earlier list.
         /// </summary>
         private static Dictionary<Guid, List<IOrderProductItem>> _failedOrderItems =
             new Dictionary<Guid, List<IOrderProductItem>>();
@@ -50,7 +49,9 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
             // ignored here.
             if (obj.Entity.Status == OrderStatus.Closed || obj.Entity.Status == OrderStatus.Deleted)
             {
-                WServer.Delete(obj.Entity.Id);
+                // The cache is keyed by kitchen order id, so the order's kitchen orders are removed.
+                foreach (var kitchenOrder in PluginContext.Operations.GetKitchenOrders().Where(k => k.BaseOrderId == obj.Entity.Id))
+                    WServer.Delete(kitchenOrder.Id);
             }
         }
 
@@ -267,7 +268,7 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
                 // not added a second time.
                 if (!isReSplit)
                 {
-                    _failedOrderItems.Add(order.Id, orderProducts);
+                    _failedOrderItems[order.Id] = orderProducts;
                 }
             }
             catch (Exception ex)
