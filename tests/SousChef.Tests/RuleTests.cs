@@ -15,7 +15,9 @@ namespace SousChef.Tests
 
         public RuleTests()
         {
-            Context.Init();
+            var host = new FrontHost.Host(PluginRun.RestaurantFile, PluginRun.NewFolder());
+            Resto.Front.Api.PluginContext.Log = host;
+            Resto.Front.Api.PluginContext.Integration = host;
         }
 
         [Fact]
