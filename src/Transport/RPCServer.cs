@@ -43,7 +43,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
         static void Broadcast(string message)
         {
             var server = _server;
-            if (server == null || !server.IsListening)
+            if (server == null)
                 return;
             PluginContext.Log.Info(string.Format("notify {0}", message));
             server.WebSocketServices.Broadcast(message);
