@@ -29,7 +29,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
 
         /// <summary>
         /// Only -32601 and -32600 keep their code; any other input, including null, is reported as
-        /// -32603. Codes are written as JSON strings, and the envelope carries no id.
+        /// -32603. Codes are written as JSON numbers, and the envelope carries no id.
         /// </summary>
         public string ConstructError(string code)
         {
@@ -42,15 +42,15 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
             switch (code)
             {
                 case "-32601":
-                    error.Add("code", code);
+                    error.Add("code", -32601);
                     error.Add("message", "Method not found");
                     break;
                 case "-32600":
-                    error.Add("code", code);
+                    error.Add("code", -32600);
                     error.Add("message", "Invalid Request");
                     break;
                 default:
-                    error.Add("code", "-32603");
+                    error.Add("code", -32603);
                     error.Add("message", "Internal JSON-RPC error.");
                     break;
             }

@@ -39,19 +39,19 @@ namespace LormeDor.Front.Plugins.SousChef.WebSocket
             {
                 case "-32601":
                     {
-                        error.Add("code", code);
+                        error.Add("code", -32601);
                         error.Add("message", "Method not found");
                         break;
                     }
                 case "-32600":
                     {
-                        error.Add("code", code);
+                        error.Add("code", -32600);
                         error.Add("message", "Invalid Request");
                         break;
                     }
                 default:
                     {
-                        error.Add("code", "-32603");
+                        error.Add("code", -32603);
                         error.Add("message", "Internal JSON-RPC error.");
                         break;
                     }

@@ -221,8 +221,8 @@ namespace SousChef.Tests
             {
                 run.Send("{\"jsonrpc\":\"2.0\",\"method\":\"cook\",\"id\":1}");
                 run.Send("not json");
-                run.WaitFor(m => (string)m["error"]?["code"] == "-32601");
-                run.WaitFor(m => (string)m["error"]?["code"] == "-32600");
+                run.WaitFor(m => m["error"]?["code"].Type == JTokenType.Integer && (int)m["error"]["code"] == -32601);
+                run.WaitFor(m => m["error"]?["code"].Type == JTokenType.Integer && (int)m["error"]["code"] == -32600);
             }
         }
 

@@ -40,14 +40,15 @@ namespace SousChef.Tests
         }
 
         [Theory]
-        [InlineData("-32601", "-32601", "Method not found")]
-        [InlineData("-32600", "-32600", "Invalid Request")]
-        [InlineData("42", "-32603", "Internal JSON-RPC error.")]
-        [InlineData(null, "-32603", "Internal JSON-RPC error.")]
-        public void Serializer_keeps_only_known_error_codes(string code, string expected, string message)
+        [InlineData("-32601", -32601, "Method not found")]
+        [InlineData("-32600", -32600, "Invalid Request")]
+        [InlineData("42", -32603, "Internal JSON-RPC error.")]
+        [InlineData(null, -32603, "Internal JSON-RPC error.")]
+        public void Serializer_keeps_only_known_error_codes(string code, int expected, string message)
         {
             var error = JObject.Parse(_jsrs.ConstructError(code))["error"];
-            Assert.Equal(expected, (string)error["code"]);
+            Assert.Equal(JTokenType.Integer, error["code"].Type);
+            Assert.Equal(expected, (int)error["code"]);
             Assert.Equal(message, (string)error["message"]);
         }
 
