@@ -86,7 +86,12 @@ namespace SousChef.Tests
                     _received.Add(JObject.Parse(e.Data));
             };
             _display.Connect();
-            return _display.ReadyState == WebSocketState.Open;
+            if (_display.ReadyState != WebSocketState.Open)
+                return false;
+            // The server joins the session to its broadcasts only after the handshake answer; an answered
+            // request shows that it has.
+            Call("get");
+            return true;
         }
 
         public void Send(string text) => _display.Send(text);
