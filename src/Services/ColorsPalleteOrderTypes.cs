@@ -32,11 +32,18 @@ namespace LormeDor.Front.Plugins.SousChef.Services
                 // The first load runs synchronously so lookups have data right after StartTimer
                 // returns; its failure is logged and rethrown.
                 _colorsRecord = SousChefSettingsForApp.LoadExternalSettings<List<ColorRecord>>(GeneralSettings.DesignSettingsName);
-                // Reload failures inside the callback are not caught here, and the previous list
-                // is replaced with whatever the load returns.
+                // A reload that throws is logged and keeps the previous list, so it can't end the
+                // host process; otherwise the list is replaced with whatever the load returns.
                 _syncTimer = new Timer(state =>
                 {
-                    _colorsRecord = SousChefSettingsForApp.LoadExternalSettings<List<ColorRecord>>(GeneralSettings.DesignSettingsName);
+                    try
+                    {
+                        _colorsRecord = SousChefSettingsForApp.LoadExternalSettings<List<ColorRecord>>(GeneralSettings.DesignSettingsName);
+                    }
+                    catch (Exception e)
+                    {
+                        PluginContext.Log.Error($"Ошибка, при получении настроек дизайна.\n{e}");
+                    }
                 });
                 // First reload after one hour, then every hour (3,600,000 ms).
                 _syncTimer.Change(3600000, 3600000);

@@ -24,9 +24,17 @@ namespace LormeDor.Front.Plugins.SousChef.Services
 			_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName) ?? new List<StatusRecord>();
 			_syncTimer = new Timer(state =>
 			{
-				_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName) ?? new List<StatusRecord>();
+				try
+				{
+					_statuses = SousChefSettingsForApp.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName) ?? new List<StatusRecord>();
+				}
+				catch (Exception e)
+				{
+					PluginContext.Log.Error("Error while reloading statuses", e);
+				}
 			});
-			// Reloads every hour (3,600,000 ms), first after one hour.
+			// Reloads every hour (3,600,000 ms), first after one hour. A failed reload is logged and
+			// keeps the previous list.
 			_syncTimer.Change(3600000, 3600000);
 		}
 

@@ -22,13 +22,15 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
 
             try
             {
-                HttpWebResponse response = (HttpWebResponse) ApiRequest(new Uri(uri), method).GetResponse();
-
-                // The body is JSON wrapping raw_data, itself a JSON string, so it is parsed twice;
-                // any status other than OK yields default.
-                return response.StatusCode == HttpStatusCode.OK
-                    ? JsonConvert.DeserializeObject<T>(JsonConvert.DeserializeObject<SettingsResponse>(new StreamReader(response.GetResponseStream()).ReadToEnd()).RawData)
-                    : default;
+                using (HttpWebResponse response = (HttpWebResponse) ApiRequest(new Uri(uri), method).GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    // The body is JSON wrapping raw_data, itself a JSON string, so it is parsed twice;
+                    // any status other than OK yields default. Disposing both frees the connection.
+                    return response.StatusCode == HttpStatusCode.OK
+                        ? JsonConvert.DeserializeObject<T>(JsonConvert.DeserializeObject<SettingsResponse>(reader.ReadToEnd()).RawData)
+                        : default;
+                }
             }
             catch (WebException ex)
             {

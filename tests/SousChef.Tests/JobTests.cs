@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using FrontHost;
 using LormeDor.Front.Plugins.SousChef;
 using LormeDor.Front.Plugins.SousChef.iiko;
@@ -211,6 +213,25 @@ namespace SousChef.Tests
 
                 Assert.Null(SousChefSettingsForApp.LoadExternalSettings<StatusRecord[]>("SousChefMissing"));
                 Assert.True(run.Logged("Ошибка при получении внешних настроек."));
+
+                var loads = new Thread(() => Enumerable.Range(0, 3).Select(i => SousChefSettingsForApp.LoadExternalSettings<StatusRecord[]>("SousChefStatusExtender")).ToList());
+                loads.Start();
+                Assert.True(loads.Join(TimeSpan.FromSeconds(30)));
+
+                var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "SousChefStatusExtender.json");
+                var statuses = File.ReadAllText(file);
+                File.WriteAllText(file, "not json");
+                try
+                {
+                    var hourly = (Timer)typeof(StatusesSettings).GetField("_syncTimer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    hourly.Change(0, 3600000);
+                    run.WaitFor(m => run.Logged("Error while reloading statuses"));
+                }
+                finally
+                {
+                    File.WriteAllText(file, statuses);
+                }
+                Assert.Equal(3, StatusesSettings.GetStatuses().Count);
             }
         }
 
