@@ -167,7 +167,8 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
                                         // One pending entry per order: a later failure replaces
                                         // the earlier list. These entries are retried in
                                         // OnScreenChanged.
-                                        _failedOrderItems[order.Id] = productsToSplit;
+                                        lock (_failedOrderItems)
+                                            _failedOrderItems[order.Id] = productsToSplit;
                                     }
                                 }
                             }
@@ -205,29 +206,34 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
         private void OnScreenChanged(IScreen screen)
         {
             // Очередь на распил. В момент распила не может быть нахождения в редактировании заказа на РМК
-            if (_failedOrderItems?.Count > 0)
+            // The timer thread adds entries while this handler retries and removes them, so both
+            // hold the map's lock.
+            lock (_failedOrderItems)
             {
-                // The loop runs over a copy because entries are removed during iteration. After a
-                // failed retry, `continue` keeps the entry. An entry whose order no longer exists
-                // is dropped.
-                foreach (var failedOrder in _failedOrderItems.ToList())
+                if (_failedOrderItems?.Count > 0)
                 {
-                    var order = PluginContext.Operations.TryGetOrderById(failedOrder.Key);
-                    if (order != null)
+                    // The loop runs over a copy because entries are removed during iteration. After a
+                    // failed retry, `continue` keeps the entry. An entry whose order no longer exists
+                    // is dropped.
+                    foreach (var failedOrder in _failedOrderItems.ToList())
                     {
-                        try
+                        var order = PluginContext.Operations.TryGetOrderById(failedOrder.Key);
+                        if (order != null)
                         {
-                            SuChiefObserver.SplitOrderCookingItems(failedOrder.Value, order, true);
+                            try
+                            {
+                                SuChiefObserver.SplitOrderCookingItems(failedOrder.Value, order, true);
+                            }
+                            catch (EntityAlreadyInUseException e)
+                            {
+                                PluginContext.Log.Info($"Re-split operation for order #{order.Number}({order.Id}) failed. Order saved and will be processed later.");
+                                continue;
+                            }
                         }
-                        catch (EntityAlreadyInUseException e)
-                        {
-                            PluginContext.Log.Info($"Re-split operation for order #{order.Number}({order.Id}) failed. Order saved and will be processed later.");
-                            continue;
-                        }
+                        _failedOrderItems.Remove(failedOrder.Key);
                     }
-                    _failedOrderItems.Remove(failedOrder.Key);
+                    PluginContext.Log.Info("[LegacyService] _failedOrderItems processed!");
                 }
-                PluginContext.Log.Info("[LegacyService] _failedOrderItems processed!");
             }
 
             // Any screen that shows an order sets it as current. Every other screen clears it.

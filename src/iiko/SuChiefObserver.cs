@@ -107,7 +107,8 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
                                 catch (EntityAlreadyInUseException)
                                 {
                                     PluginContext.Log.Info($"[Observer] Split operation for order #{baseOrder.Number}({baseOrder.Id})({order.Id}) failed. Order saved and will be processed later.");
-                                    _failedOrderItems.Add(baseOrder.Id, orderProducts);
+                                    lock (_failedOrderItems)
+                                        _failedOrderItems[baseOrder.Id] = orderProducts;
                                 }
 
                                 // Re-read after the split so the status checks below see the order
@@ -265,10 +266,15 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
             {
                 PluginContext.Log.Info($"Split operation for order #{order.Number}({order.Id}) failed. Order saved and will be processed later.");
                 // During a re-split the caller already holds this order in the retry map, so it is
-                // not added a second time.
+                // not added a second time; the exception goes back to the caller, which keeps it.
                 if (!isReSplit)
                 {
-                    _failedOrderItems[order.Id] = orderProducts;
+                    lock (_failedOrderItems)
+                        _failedOrderItems[order.Id] = orderProducts;
+                }
+                else
+                {
+                    throw;
                 }
             }
             catch (Exception ex)
@@ -288,30 +294,35 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
         /// </summary>
         private void OnScreenChanged(IScreen screen)
         {
-            if (_failedOrderItems?.Count > 0)
+            // The timer thread adds entries while this handler retries and removes them, so both
+            // hold the map's lock.
+            lock (_failedOrderItems)
             {
-                // Iterates a copy because entries are removed from the dictionary inside the loop.
-                foreach (var failedOrder in _failedOrderItems.ToList())
+                if (_failedOrderItems?.Count > 0)
                 {
-                    IOrder order = PluginContext.Operations.TryGetOrderById(failedOrder.Key);
-                    if (order != null)
+                    // Iterates a copy because entries are removed from the dictionary inside the loop.
+                    foreach (var failedOrder in _failedOrderItems.ToList())
                     {
-                        try
+                        IOrder order = PluginContext.Operations.TryGetOrderById(failedOrder.Key);
+                        if (order != null)
                         {
-                            SplitOrderCookingItems(failedOrder.Value, order, true);
+                            try
+                            {
+                                SplitOrderCookingItems(failedOrder.Value, order, true);
+                            }
+                            catch (EntityAlreadyInUseException)
+                            {
+                                PluginContext.Log.Info($"Re-split operation for order #{order.Number}({order.Id}) failed. Order saved and will be processed later.");
+                                // Still locked, so the entry is kept for the next screen change.
+                                // Orders that no longer exist are removed.
+                                continue;
+                            }
                         }
-                        catch (EntityAlreadyInUseException)
-                        {
-                            PluginContext.Log.Info($"Re-split operation for order #{order.Number}({order.Id}) failed. Order saved and will be processed later.");
-                            // Still locked, so the entry is kept for the next screen change.
-                            // Orders that no longer exist are removed.
-                            continue;
-                        }
-                    }
 
-                    _failedOrderItems.Remove(failedOrder.Key);
+                        _failedOrderItems.Remove(failedOrder.Key);
+                    }
+                    PluginContext.Log.Info("[Observer] _failedOrderItems processed!");
                 }
-                PluginContext.Log.Info("[Observer] _failedOrderItems processed!");
             }
 
             if (screen is IScreenWithOrder withOrderScreen)

@@ -119,6 +119,7 @@ namespace SousChef.Tests
                 run.Host.Cook(1);
                 Assert.Equal(2, Items(run, order).Single().Amount);
                 Assert.True(run.Logged("Order saved and will be processed later"));
+                run.Host.Open(1);
 
                 run.Host.MainScreen();
                 Assert.Equal(new[] { 1m, 1m }, Items(run, order).Select(i => i.Amount));
