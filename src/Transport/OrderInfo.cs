@@ -174,12 +174,14 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
                     else
                     {
                         // An item already shown keeps its old Product object. Only its amount and
-                        // modifiers are refreshed; colours and comment stay as first captured.
+                        // modifiers are refreshed (removed ones dropped); colours and comment stay as
+                        // first captured.
                         if (old.Amount != position.Amount)
                         {
                             old.Amount = position.Amount;
                         }
 
+                        old.Modifiers.RemoveAll(x => !position.AssignedModifiers.Any(m => m.Product.Name == x.Name));
                         foreach(Resto.Front.Api.Data.Orders.IOrderModifierItem modifier in position.AssignedModifiers)
                         {
                             // Modifiers are matched by product name; a new name is appended with
@@ -245,7 +247,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
             get => _comment;
             set
             {
-                if (_comment.Equals(value))
+                if (_comment == value)
                     return;
 
                 _comment = value;
@@ -259,7 +261,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
             get => _waiter;
             set
             {
-                if (_waiter.Equals(value))
+                if (_waiter == value)
                     return;
 
                 _waiter = value;
@@ -283,6 +285,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
                 _type = value;
 
                 var args = new OrderInfoChangedEventArgs(this);
+                OrderInfoChanged?.Invoke(this, args);
             }
         }
         /// <summary>

@@ -8,6 +8,7 @@ using LormeDor.Front.Plugins.SousChef;
 using LormeDor.Front.Plugins.SousChef.iiko;
 using LormeDor.Front.Plugins.SousChef.Services;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
@@ -25,6 +26,12 @@ namespace SousChef.Tests
         static IKitchenOrder KitchenOrder(PluginRun run, Order order) => run.Host.GetKitchenOrders().Single(k => k.BaseOrderId == order.Id);
 
         static OrderItem[] Items(PluginRun run, Order order) => run.Host.GetOrderById(order.Id).Items.Cast<OrderItem>().ToArray();
+
+        class ModifierItem : IOrderModifierItem
+        {
+            public IProduct Product { get; set; }
+            public decimal Amount { get; set; }
+        }
 
         static KitchenOrderItemProcessingStatus KitchenStatus(PluginRun run, Order order, Guid item) =>
             KitchenOrder(run, order).Items.Single(i => i.BaseOrderItemId == item).ProcessingStatus;
@@ -88,6 +95,19 @@ namespace SousChef.Tests
                 Assert.Equal(3, products.Count);
                 Assert.All(products, p => Assert.Equal(new[] { Start, Assembled, Handed }, p["Statuses"].ToObject<Guid[]>()));
                 Assert.True(run.Logged("Product without status Kvass"));
+
+                var dish = Items(run, order)[0];
+                dish.AssignedModifiers = new[] { new ModifierItem { Product = run.Host.GetActiveProducts().First(), Amount = 1 } };
+                run.Host.Cook(1);
+                Assert.Single(((JArray)run.Call("get")).Single()["Products"].Single(p => (Guid)p["Id"] == dish.Id)["Modifiers"]);
+
+                dish.AssignedModifiers = new IOrderModifierItem[0];
+                order.OrderType = run.Host.GetOrderTypes()[1];
+                run.ClearReceived();
+                run.Host.Cook(1);
+                var update = run.Notification("update")["params"];
+                Assert.Equal(order.OrderType.Id, (Guid)update["OrderType"]);
+                Assert.Empty(update["Products"].Single(p => (Guid)p["Id"] == dish.Id)["Modifiers"]);
             }
         }
 
