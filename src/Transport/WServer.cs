@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System;
 using System.Collections.Generic;
@@ -19,7 +20,7 @@ using LormeDor.Front.Plugins.SousChef.Utils;
 
 namespace LormeDor.Front.Plugins.SousChef.Transport
 {
-    class WServer
+    class WServer : IDisposable
     {
         /// <summary>
         /// This is the cache of kitchen orders shown on the external display, keyed by kitchen
@@ -33,6 +34,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
         private static OrderCache<List<Guid>> _servedOrdersProducts { get; set; }
 
         private Timer _compateCacheAndIikoOrdersTimer { get; set; }
+        private readonly CompositeDisposable _subscriptions = new CompositeDisposable();
         private static bool _processingReadyCache;
         /// <summary>
         /// This holds split attempts refused because the order was in use. It is keyed by base
@@ -46,7 +48,7 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
             {
                 // The subscription is made before the caches are loaded. This works because the
                 // handler's cache use is guarded by flags and nulls.
-                PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged);
+                _subscriptions.Add(PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged));
 
                 CurrentOrder = null;
                 _processingReadyCache = false;
@@ -94,6 +96,15 @@ namespace LormeDor.Front.Plugins.SousChef.Transport
             {
                 PluginContext.Log.Error("WServer consructing error", e);
             }
+        }
+
+        /// <summary>
+        /// Stops the screen handler and the 15-second timer when the plugin stops.
+        /// </summary>
+        public void Dispose()
+        {
+            _subscriptions.Dispose();
+            _compateCacheAndIikoOrdersTimer?.Dispose();
         }
 
         // Таймер, который раз в 15 секунд делает распил позиций открытых заказов и синхронизирует кэш с кухонными заказами

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Exceptions;
@@ -32,14 +33,16 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
         private static Dictionary<Guid, List<IOrderProductItem>> _failedOrderItems =
             new Dictionary<Guid, List<IOrderProductItem>>();
 
+        private readonly CompositeDisposable _subscriptions = new CompositeDisposable();
+
         public SuChiefObserver()
         {
 
             _server = new WServer();
-            PluginContext.Notifications.KitchenOrderChanged.Subscribe(OnKitchenOrderChanged);
-            PluginContext.Notifications.OrderChanged.Subscribe(OrderClosed);
-            PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged);
-            PluginContext.Notifications.CafeSessionClosing.Subscribe(OnCafeSessionClosing);
+            _subscriptions.Add(PluginContext.Notifications.KitchenOrderChanged.Subscribe(OnKitchenOrderChanged));
+            _subscriptions.Add(PluginContext.Notifications.OrderChanged.Subscribe(OrderClosed));
+            _subscriptions.Add(PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged));
+            _subscriptions.Add(PluginContext.Notifications.CafeSessionClosing.Subscribe(OnCafeSessionClosing));
             PluginContext.Log.Info("Observer initiated.");
         }
 
@@ -339,6 +342,8 @@ namespace LormeDor.Front.Plugins.SousChef.iiko
 
         public void Dispose()
         {
+            _subscriptions.Dispose();
+            _server.Dispose();
             PluginContext.Log.Info(GetType() + " disposed");
         }
     }

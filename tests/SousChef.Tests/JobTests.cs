@@ -54,6 +54,11 @@ namespace SousChef.Tests
                 Assert.False(first.Connect());
                 first.Host.Menu(ExportCaption);
                 Assert.True(first.Logged("No button"));
+
+                var afterStop = first.Host.NewOrder(2, ("Borscht", 2));
+                first.Host.Cook(2);
+                Thread.Sleep(16000);
+                Assert.Equal(2, Items(first, afterStop).Single().Amount);
             }
 
             using (var second = new PluginRun(folder: folder))
